@@ -327,6 +327,7 @@ internal class SteamFriendsBridge
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     delegate bool InitDelegate();
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate void RunCallbacksDelegate();
@@ -334,38 +335,40 @@ internal class SteamFriendsBridge
     delegate void ShutdownDelegate();
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate IntPtr FriendsAccessorDelegate();
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int GetFriendCountDelegate(IntPtr self, int flags);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate ulong GetFriendByIndexDelegate(IntPtr self, int index, int flags);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int GetFriendPersonaStateDelegate(IntPtr self, ulong steamId);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate IntPtr GetFriendPersonaNameDelegate(IntPtr self, ulong steamId);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate bool RequestUserInformationDelegate(IntPtr self, ulong steamId, bool requireNameOnly);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int GetLargeFriendAvatarDelegate(IntPtr self, ulong steamId);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate IntPtr UtilsAccessorDelegate();
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     delegate bool GetImageSizeDelegate(IntPtr self, int image, out uint width, out uint height);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     delegate bool GetImageRGBADelegate(IntPtr self, int image, [Out] byte[] pixels, int length);
     /// <summary>
     /// The native functions return a one-byte bool, and I1 keeps the marshaller from reading four
     /// bytes.
     /// </summary>
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     delegate bool ReplyToFriendMessageDelegate(IntPtr self, ulong steamId, IntPtr message);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     delegate bool ListenForMessagesDelegate(
         IntPtr self,
         [MarshalAs(UnmanagedType.I1)] bool enabled
     );
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int GetFriendMessageDelegate(
         IntPtr self,
         ulong steamId,
@@ -381,7 +384,7 @@ internal class SteamFriendsBridge
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     delegate bool NextCallbackDelegate(int pipe, out CallbackMessage message);
-    [UnmanagedFunctionPointer(CallingConvention.ThisCall)]
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate ulong GetSteamIdDelegate(IntPtr self);
 
     static int Main(String[] args)
