@@ -265,7 +265,7 @@ internal static class SteamWorkshop
                             uint itemState = state.Invoke(ugc, item);
                             Session(user, expected);
                             Emit(new { type = "query", itemId = item.ToString(),
-                                appId = item2.Consumer, installed = false,
+                                appId = item2.Consumer, installed = (itemState & 4) != 0,
                                 state = itemState, updated = item2.Updated });
                             // Returning from inside the loops still runs both finally blocks: the
                             // buffer is freed, the callback is released, and the outer finally
