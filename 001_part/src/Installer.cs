@@ -330,7 +330,9 @@ internal sealed class Installer
             FormsOwner owner = new FormsOwner(new WindowInteropHelper(window).Handle);
             if (dialog.ShowDialog(owner) == System.Windows.Forms.DialogResult.OK)
             {
-                string selected = dialog.SelectedPath.TrimEnd('\\');
+                // A drive root such as "D:\" keeps its separator, so the combine below stays
+                // absolute.
+                string selected = Path.GetPathRoot(dialog.SelectedPath) == dialog.SelectedPath ? dialog.SelectedPath : dialog.SelectedPath.TrimEnd('\\');
                 // The product folder is appended unless the chosen folder already has that name,
                 // compared ignoring case. For example, "D:\Apps" becomes
                 // "D:\Apps\caltetix-platform".
