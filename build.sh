@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 mkdir -p out
 gcc -shared -fPIC -O2 -Wall -o out/libkernel32.so stubs/kernel32.c
 gcc -shared -fPIC -O2 -Wall -o out/steam_api64.dll stubs/steam_api.c
-for project in 001_part/Installer.csproj 002_part/SteamWorkshop.csproj 003_part/SteamFriendsBridge.csproj; do
+for project in Installer/Installer.csproj SteamWorkshop/SteamWorkshop.csproj SteamFriendsBridge/SteamFriendsBridge.csproj; do
     dotnet build "$project" -nologo
 done
 dotnet test tests/Tests.csproj -nologo

@@ -10,7 +10,7 @@ public class InstallerTests
     [Fact]
     public void ResourcesHoldEveryElementAndStringTheWindowLooksUp()
     {
-        string source = File.ReadAllText(Path.Combine(Tool.Out, "../001_part/src/Installer.cs"));
+        string source = File.ReadAllText(Path.Combine(Tool.Out, "../Installer/src/Installer.cs"));
         Assembly installer = Assembly.LoadFile(Path.Combine(Tool.Out, "Installer.exe"));
         XDocument markup = XDocument.Load(installer.GetManifestResourceStream("Installer.xaml"));
         XDocument strings = XDocument.Load(installer.GetManifestResourceStream("Installer.strings"));
