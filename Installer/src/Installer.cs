@@ -158,10 +158,10 @@ internal sealed class Installer
             if (preview)
             {
                 Find<TextBox>("InstallPath").Text = @"D:\caltetix-platform";
-                int preview;
-                if (!int.TryParse(Option("preview", "1"), out preview)) preview = 1;
-                SetStage(preview);
-                if (preview == 2) Progress(46.5);
+                int previewStage;
+                if (!int.TryParse(Option("preview", "1"), out previewStage)) previewStage = 1;
+                SetStage(previewStage);
+                if (previewStage == 2) Progress(46.5);
                 if (Option("expanded", "") == "true") Expand();
             }
             else
@@ -388,8 +388,8 @@ internal sealed class Installer
             Find<RadioButton>("AllUsers").Content = Native.Text(Native.GetDlgItem(optionWindow, 1201));
             // BM_GETCHECK returns 1 for checked. The labels and the enabled state come from the
             // engine, so its choices and locks are mirrored exactly.
-            Find<RadioButton>("CurrentUser").IsChecked = ((IntPtr)Native.SendMessage(Native.GetDlgItem(optionWindow, 1202), 0x00F0, IntPtr.Zero, IntPtr.Zero)).ToInt32() == 1;
-            Find<RadioButton>("AllUsers").IsChecked = ((IntPtr)Native.SendMessage(Native.GetDlgItem(optionWindow, 1201), 0x00F0, IntPtr.Zero, IntPtr.Zero)).ToInt32() == 1;
+            Find<RadioButton>("CurrentUser").IsChecked = Native.SendMessage(Native.GetDlgItem(optionWindow, 1202), 0x00F0, IntPtr.Zero, IntPtr.Zero).ToInt32() == 1;
+            Find<RadioButton>("AllUsers").IsChecked = Native.SendMessage(Native.GetDlgItem(optionWindow, 1201), 0x00F0, IntPtr.Zero, IntPtr.Zero).ToInt32() == 1;
             Find<RadioButton>("AllUsers").IsEnabled = Native.IsWindowEnabled(Native.GetDlgItem(optionWindow, 1201));
             // The ampersand mnemonic marker of the native caption would show literally in WPF
             // content, so it is removed.
@@ -421,8 +421,8 @@ internal sealed class Installer
             else { SetStage(4); Find<TextBlock>("ResultNote").Text = T("CaltetixEngineStopped"); }
             return;
         }
-        SetRunningPrompt(((IntPtr)Native.GetProp(engine, "CALTETIX_RUNNING_PROMPT")).ToInt32());
-        int next = ((IntPtr)Native.GetProp(engine, "CALTETIX_STAGE")).ToInt32();
+        SetRunningPrompt(Native.GetProp(engine, "CALTETIX_RUNNING_PROMPT").ToInt32());
+        int next = Native.GetProp(engine, "CALTETIX_STAGE").ToInt32();
         if (next == 0) return;
         // Choosing all users can relaunch the engine elevated, and the engine window is hidden
         // meanwhile. This window hides too and comes back once the engine is visible again.
@@ -450,9 +450,9 @@ internal sealed class Installer
             IntPtr bar = Native.GetProp(engine, "CALTETIX_PROGRESS");
             if (bar != IntPtr.Zero)
             {
-                long start = ((IntPtr)Native.SendMessage(bar, 0x0407, new IntPtr(1), IntPtr.Zero)).ToInt64();
-                long end = ((IntPtr)Native.SendMessage(bar, 0x0407, IntPtr.Zero, IntPtr.Zero)).ToInt64();
-                long position = ((IntPtr)Native.SendMessage(bar, 0x0408, IntPtr.Zero, IntPtr.Zero)).ToInt64();
+                long start = Native.SendMessage(bar, 0x0407, new IntPtr(1), IntPtr.Zero).ToInt64();
+                long end = Native.SendMessage(bar, 0x0407, IntPtr.Zero, IntPtr.Zero).ToInt64();
+                long position = Native.SendMessage(bar, 0x0408, IntPtr.Zero, IntPtr.Zero).ToInt64();
                 // The range is read as low (wParam 1) and high (wParam 0) with PBM_GETRANGE, and
                 // the position with PBM_GETPOS. For example, low 0, high 200 and position 50 give
                 // 25%. An empty or inverted range is skipped, which also avoids dividing by zero.
