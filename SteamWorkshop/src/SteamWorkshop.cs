@@ -253,20 +253,20 @@ internal static class SteamWorkshop
                                 throw new Exception("query_failed");
                             if (!details.Invoke(ugc, query, 0, queryResult))
                                 throw new Exception("query_failed");
-                            ItemDetails item2 = (ItemDetails)Marshal.PtrToStructure(
+                            ItemDetails itemDetails = (ItemDetails)Marshal.PtrToStructure(
                                 queryResult, typeof(ItemDetails));
                             // The details must match the requested item, belong to app 570, carry
                             // result 1, not be banned and be of file type 0. Anything else is
                             // reported as a failed query.
-                            if (item2.Item != item || item2.Consumer != 570
-                                || item2.Result != 1 || item2.Banned != 0
-                                || item2.FileType != 0)
+                            if (itemDetails.Item != item || itemDetails.Consumer != 570
+                                || itemDetails.Result != 1 || itemDetails.Banned != 0
+                                || itemDetails.FileType != 0)
                                 throw new Exception("query_failed");
                             uint itemState = state.Invoke(ugc, item);
                             Session(user, expected);
                             Emit(new { type = "query", itemId = item.ToString(),
-                                appId = item2.Consumer, installed = (itemState & 4) != 0,
-                                state = itemState, updated = item2.Updated });
+                                appId = itemDetails.Consumer, installed = (itemState & 4) != 0,
+                                state = itemState, updated = itemDetails.Updated });
                             // Returning from inside the loops still runs both finally blocks: the
                             // buffer is freed, the callback is released, and the outer finally
                             // releases the query handle.
