@@ -483,10 +483,10 @@ internal class SteamFriendsBridge
             );
             if (sending || listening)
             {
-                ulong targetSteamId;
+                ulong ownSteamId;
                 // Ids must be exactly 17 decimal digits. TryParse alone would accept shorter
                 // values.
-                if (!UInt64.TryParse(args[3], out targetSteamId) || args[3].Length != 17)
+                if (!UInt64.TryParse(args[3], out ownSteamId) || args[3].Length != 17)
                     throw new Exception("INVALID_STEAM_ID");
                 // For --listen, args[3] is the id checked by VerifyUser and args[4] is the poll
                 // interval.
@@ -496,7 +496,7 @@ internal class SteamFriendsBridge
                     // The poll interval is limited to 100 to 1000 ms.
                     if (!Int32.TryParse(args[4], out pollMs) || pollMs < 100 || pollMs > 1000)
                         throw new Exception("INVALID_ARGUMENTS");
-                    Listen(module, friends, targetSteamId, pollMs, getCount, getByIndex);
+                    Listen(module, friends, ownSteamId, pollMs, getCount, getByIndex);
                     // Shutdown is called and then cleared so the finally block does not call it a
                     // second time.
                     shutdown();
@@ -505,8 +505,8 @@ internal class SteamFriendsBridge
                 }
                 // For --send, args[3] is the id checked by VerifyUser and args[4] is the friend
                 // receiving the message.
-                ulong expectedSteamId;
-                if (!UInt64.TryParse(args[4], out expectedSteamId) || args[4].Length != 17)
+                ulong friendSteamId;
+                if (!UInt64.TryParse(args[4], out friendSteamId) || args[4].Length != 17)
                     throw new Exception("INVALID_STEAM_ID");
                 var body = Console.In.ReadToEnd();
                 // The message comes from all of standard input. It is rejected when blank, when it
@@ -515,8 +515,8 @@ internal class SteamFriendsBridge
                 if (String.IsNullOrWhiteSpace(body) || body.IndexOf('\0') >= 0
                     || Encoding.UTF8.GetByteCount(body) > 2048)
                     throw new Exception("INVALID_MESSAGE");
-                VerifyUser(module, targetSteamId);
-                if (!IsFriend(friends, expectedSteamId, getCount, getByIndex))
+                VerifyUser(module, ownSteamId);
+                if (!IsFriend(friends, friendSteamId, getCount, getByIndex))
                     throw new Exception("STEAM_FRIEND_NOT_FOUND");
                 var sendMessage = (ReplyToFriendMessageDelegate)Function(
                     module,
@@ -531,7 +531,7 @@ internal class SteamFriendsBridge
                 try
                 {
                     Marshal.Copy(encoded, 0, native, encoded.Length);
-                    sent = sendMessage(friends, expectedSteamId, native);
+                    sent = sendMessage(friends, friendSteamId, native);
                 }
                 finally { Marshal.FreeHGlobal(native); }
                 if (!sent) throw new Exception("STEAM_CHAT_SEND_REJECTED");
